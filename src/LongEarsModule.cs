@@ -113,8 +113,7 @@ namespace Celeste.Mod.MiyabiLongEars
             object value = t.GetField("SkinName", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(cfg);
             if (value == null)
                 value = t.GetProperty("SkinName", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(cfg);
-            string result = value as string;
-            return result;
+            return value as string;
         }
 
         private static bool lastState;
