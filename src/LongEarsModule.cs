@@ -304,7 +304,7 @@ namespace Celeste.Mod.MiyabiLongEars
             }
         }
 
-        // Channel A, game hair rendering. GetHairTexture is the game's own method, its return is the hair sheet texture.
+        // Game hair rendering. GetHairTexture is the game's own method, its return is the hair sheet texture.
         private static MTexture HairTextureHook(On.Celeste.PlayerHair.orig_GetHairTexture orig, PlayerHair self, int index)
         {
             MTexture result = orig(self, index);
@@ -315,7 +315,7 @@ namespace Celeste.Mod.MiyabiLongEars
             return LongTextureFor(result) ?? result;
         }
 
-        // Channel B, textures drawn through Image.Render are swapped for their long ears version while rendering.
+        // Textures drawn through Image.Render are swapped for their long ears version while rendering.
         private static void ImageRenderHook(On.Monocle.Image.orig_Render orig, Image self)
         {
             MTexture origTex = self.Texture;
