@@ -21,7 +21,7 @@ namespace Celeste.Mod.MiyabiLongEars
 
         private const string SkinToggleName = "velvomex_Miyabi_LongEars";
         private const string PathMustContain = "/velvomex/";   // texture must come from this skin pack
-        private const string FolderName = "LongEars/";        // long-ears texture folder
+        private const string LongEarsFolder = "LongEars/";    // long-ears texture folder
         private const string AccessoryFolder = "Accessory/";  // accessory texture folder
         private const string LogTag = "MiyabiLongEars";
         private static bool smhMissingLogged, toggleFailedLogged, renderFailedLogged;
@@ -180,12 +180,12 @@ namespace Celeste.Mod.MiyabiLongEars
             MTexture result = null;
             // The LongEars check stops a long ears texture from mapping to a LongEars/LongEars
             // path. PathMustContain also guarantees a slash for LastIndexOf below.
-            if (path.Contains(PathMustContain) && !path.Contains("/" + FolderName))
+            if (path.Contains(PathMustContain) && !path.Contains("/" + LongEarsFolder))
             {
                 int slash = path.LastIndexOf('/');
                 // For example, "characters/velvomex/Miyabi/bangs00" becomes
                 // "characters/velvomex/Miyabi/LongEars/bangs00".
-                string candidate = path.Insert(slash + 1, FolderName);
+                string candidate = path.Insert(slash + 1, LongEarsFolder);
                 if (GFX.Game.Has(candidate))
                     result = GFX.Game[candidate];
             }
